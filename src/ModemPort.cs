@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using Valmebex.Win32;
 
 using Valmebex.SerialComms;
-using BCL_CommonDelete;
 using DalleRex.CommonData;
 
 namespace Valmebex.ModemComms
@@ -169,6 +168,7 @@ namespace Valmebex.ModemComms
                 s += "\r\n" + ex.Message;
                 tr += "\r\n" + ex.StackTrace;
             }
+            ActivityFile.Instance.SaveLog("", s, tr, enActivityMessage.Error);
         }
 		private void HandleOffering(object sender,IntPtr Handle,int deviceID) 
         {
@@ -451,6 +451,7 @@ namespace Valmebex.ModemComms
                         {
                             m_blnAutoAnswer = true;
                             m_blnCallAnswered = false;
+                            intDevice = (int)a_objModemPortSettings.CurrentLine.DeviceID;
                         }
                         else
                         {

@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using Valmebex.ModemComms;
+using Valmebex.Win32;
+using Xunit;
+
+namespace Valmebex.ModemComms.Tests
+{
+	public class CallTests
+	{
+		/// <summary>A ModemPort that shows the comm handle it got</summary>
+		class Port : ModemPort
+		{
+			public IntPtr CommHandle { get { return GetHandle(); } }
+		}
+
+		Port dialling;
+		ModemPort answering;
+		Line[] lines;
+
+		/// <summary>Three lines; the answering port auto-answers on line 1</summary>
+		public CallTests()
+		{
+			Exchange.Use(Exchange.Modem, Exchange.Fax, Exchange.Spare);
+			lines = ModemPort.Lines;
+			answering = new ModemPort();
+			dialling = new Port();
+			ModemPortSettings settings = new ModemPortSettings();
+			settings.CurrentLine = lines[1];
+			Assert.True(answering.AutoAnswer(settings));
+		}
+
+		[Fact]
+		public void ADialledCallIsAnswered()
+		{
+			int dialling = 0, connected = 0;
+			this.dialling.Dialling += delegate { dialling++; };
+			this.dialling.ModemConnected += delegate { connected++; };
+
+			Assert.Equal(ModemPort.DisconnectError.NONE, this.dialling.DialNumber(lines[0], "5550102"));
+			Assert.True(this.dialling.Connected);
+			Assert.Equal(3, dialling);
+			Assert.Equal(1, connected);
+		}
+
+		[Theory]
+		[InlineData("5550103", ModemPort.DisconnectError.NOANSWER)]
+		[InlineData("5550199", ModemPort.DisconnectError.UNKNOWN)]
+		[InlineData("5550101", ModemPort.DisconnectError.UNKNOWN)]
+		public void AnUnansweredCallGivesTheReasonOfItsDisconnection(string number, ModemPort.DisconnectError reason)
+		{
+			Assert.Equal(reason, dialling.DialNumber(lines[0], number));
+			Assert.False(dialling.Connected);
+		}
+
+		[Fact]
+		public void ARefusedCallIsALineErrorInTheActivityLog()
+		{
+			Assert.Equal(ModemPort.DisconnectError.LINEERR, dialling.DialNumber(lines[0], ""));
+			string[] log = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Activity.log"));
+			Assert.Contains("Dialing Error :LINEERR_INVALADDRESS", log[log.Length - 1]);
+		}
+
+		[Fact]
+		public void AConnectedPortGetsTheModemsCommHandle()
+		{
+			dialling.DialNumber(lines[0], "5550102");
+
+			Assert.True(dialling.Connect(null, new ModemPortSettings()));
+			Assert.True(Win32API.CloseHandle(dialling.CommHandle));
+			Assert.False(Win32API.CloseHandle(dialling.CommHandle));
+		}
+
+		[Fact]
+		public void HangingUpDropsTheCallAtBothEnds()
+		{
+			bool idle = false, disconnected = false;
+			dialling.ModemIdle += delegate { idle = true; };
+			answering.ModemDisconnected += delegate { disconnected = true; };
+			dialling.DialNumber(lines[0], "5550102");
+
+			dialling.HangUp();
+			Assert.False(dialling.Connected);
+			Assert.True(Exchange.WaitFor(() => idle && disconnected));
+			Assert.False(answering.Connected);
+			Assert.Equal(ModemPort.DisconnectError.NORMAL, answering.DisconnectErr);
+			Assert.Equal(Tapi.LineErrReturn.LINEERR_OK, answering.HangUp(IntPtr.Zero, answering.CallHandle));
+		}
+
+		[Fact]
+		public void AnIncomingCallIsAnsweredAutomatically()
+		{
+			dialling.DialNumber(lines[0], "5550102");
+
+			Assert.True(answering.WaitForConnection());
+			Assert.True(answering.CallAnswered);
+			Assert.True(answering.Connected);
+			Assert.True(answering.CheckForAutoAnswerCallBack());
+		}
+
+		[Fact]
+		public void ALiveCallGivesItsInformation()
+		{
+			dialling.DialNumber(lines[0], "5550102");
+			Call call = dialling.CallObject;
+			call.hCall = dialling.CallHandle;
+
+			Assert.Equal(Tapi.LineErrReturn.LINEERR_OK, call.GetCallInfo());
+			Assert.Equal(0u, call.LineDeviceID);
+			Assert.Equal("5550102", call.CalledID);
+			Assert.True((call.CallStates & Tapi.LineCallState.LINECALLSTATE_CONNECTED) != 0);
+			Assert.Contains("Caller ID: 5550101", call.GetCallInfoString());
+		}
+
+		[Fact]
+		public void AResetReadsLinesAndLocationsAfresh()
+		{
+			File.WriteAllLines(Environment.GetEnvironmentVariable("TAPI32_CONFIG"),
+				new[] { Exchange.Modem, Exchange.Fax, "location|5|Branch|33|1" });
+
+			dialling.ResetTapi(lines[0]);
+			Line[] renewed = ModemPort.Lines;
+			Assert.Equal(2, renewed.Length);
+			Assert.NotSame(lines[0], renewed[0]);
+			Assert.Equal("Branch", dialling.Locations.LocationList.ToArray()[0].ToString());
+			Assert.Equal(ModemPort.DisconnectError.NOANSWER, dialling.DialNumber(renewed[0], "5550102"));
+		}
+
+		[Fact]
+		public void OnlyTheReplyToItsOwnRequestReachesAPort()
+		{
+			uint request = 0;
+			ModemPort.Tapi.LineReplyEvent += (sender, e) => { if (request == 0) request = e.IDRequest; };
+			dialling.DialNumber(lines[0], "5550102");
+			dialling.DisconnectErr = answering.DisconnectErr = ModemPort.DisconnectError.NONE;
+
+			ModemPort.Tapi.CallBack(0, (uint)Tapi.LineMessage.LINE_REPLY, IntPtr.Zero, (IntPtr)request,
+				(IntPtr)(long)(uint)Tapi.LineErrReturn.LINEERR_CALLUNAVAIL, IntPtr.Zero);
+			Assert.Equal(ModemPort.DisconnectError.NOMODEM, dialling.DisconnectErr);
+			Assert.Equal(ModemPort.DisconnectError.NONE, answering.DisconnectErr);
+		}
+	}
+}
