@@ -62,6 +62,14 @@ namespace Valmebex.ModemComms.Tests
 		}
 
 		[Fact]
+		public void AFailureInAPortIsLogged()
+		{
+			Assert.Equal(ModemPort.DisconnectError.UNKNOWN, dialling.DialNumber(null, "5550102"));
+			string[] log = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Activity.log"));
+			Assert.Contains(log, line => line.Contains("Tapi.CheckLine") && line.Contains("NullReferenceException"));
+		}
+
+		[Fact]
 		public void AConnectedPortGetsTheModemsCommHandle()
 		{
 			dialling.DialNumber(lines[0], "5550102");
