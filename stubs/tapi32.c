@@ -721,13 +721,12 @@ LONG lineGetID(HANDLE hLine, DWORD dwAddressID, HANDLE hCall, DWORD dwSelect, VA
 	return result;
 }
 
-/* kernel32: a file handle is its descriptor, INVALID_HANDLE_VALUE (-1) when it cannot be opened */
+/* kernel32: opens an existing file; its handle is its descriptor, INVALID_HANDLE_VALUE (-1) when it cannot be opened */
 HANDLE CreateFileW(const char *lpFileName, DWORD dwDesiredAccess, DWORD dwShareMode, void *lpSecurityAttributes,
 	DWORD dwCreationDisposition, DWORD dwFlagsAndAttributes, HANDLE hTemplateFile)
 {
 	int read = dwDesiredAccess & 0x80000000u, write = dwDesiredAccess & 0x40000000u;
-	int fd = open(lpFileName, (read && write ? O_RDWR : write ? O_WRONLY : O_RDONLY)
-		| (dwCreationDisposition == 3 ? 0 : O_CREAT), 0666); /* 3: OPEN_EXISTING */
+	int fd = open(lpFileName, read && write ? O_RDWR : write ? O_WRONLY : O_RDONLY);
 	if (fd >= (int)sizeof opened) {
 		close(fd);
 		fd = -1;
