@@ -273,6 +273,13 @@ static int supports(DWORD dwDeviceID, DWORD dwAPIVersion)
 	return dwAPIVersion >= TAPI_LOWEST && dwAPIVersion <= lines[dwDeviceID].version;
 }
 
+/* A device of the application, used at an API version that it supports */
+static LONG device_at(HANDLE hLineApp, DWORD dwDeviceID, DWORD dwAPIVersion)
+{
+	LONG result = device(hLineApp, dwDeviceID);
+	return !result && !supports(dwDeviceID, dwAPIVersion) ? LINEERR_INCOMPATIBLEAPIVERSION : result;
+}
+
 static int line_index(HANDLE hLine)
 {
 	DWORD_PTR index = (DWORD_PTR)hLine - HLINE(0);
@@ -441,9 +448,7 @@ LONG lineNegotiateAPIVersion(HANDLE hLineApp, DWORD dwDeviceID, DWORD dwAPILowVe
 LONG lineGetDevCapsW(HANDLE hLineApp, DWORD dwDeviceID, DWORD dwAPIVersion, DWORD dwExtVersion, LINEDEVCAPS *lpLineDevCaps)
 {
 	pthread_mutex_lock(&mutex);
-	LONG result = device(hLineApp, dwDeviceID);
-	if (!result && !supports(dwDeviceID, dwAPIVersion))
-		result = LINEERR_INCOMPATIBLEAPIVERSION;
+	LONG result = device_at(hLineApp, dwDeviceID, dwAPIVersion);
 	if (!result) {
 		struct line *l = &lines[dwDeviceID];
 		LINEDEVCAPS *caps = begin(sizeof *caps);
@@ -471,9 +476,7 @@ LONG lineGetAddressCapsW(HANDLE hLineApp, DWORD dwDeviceID, DWORD dwAddressID, D
 	LINEADDRESSCAPS *lpAddressCaps)
 {
 	pthread_mutex_lock(&mutex);
-	LONG result = device(hLineApp, dwDeviceID);
-	if (!result && !supports(dwDeviceID, dwAPIVersion))
-		result = LINEERR_INCOMPATIBLEAPIVERSION;
+	LONG result = device_at(hLineApp, dwDeviceID, dwAPIVersion);
 	if (!result && dwAddressID != 0)
 		result = LINEERR_INVALADDRESSID;
 	if (!result) {
@@ -553,9 +556,7 @@ LONG lineOpenW(HANDLE hLineApp, DWORD dwDeviceID, HANDLE *lphLine, DWORD dwAPIVe
 	DWORD_PTR dwCallbackInstance, DWORD dwPrivileges, DWORD dwMediaModes, void *lpCallParams)
 {
 	pthread_mutex_lock(&mutex);
-	LONG result = device(hLineApp, dwDeviceID);
-	if (!result && !supports(dwDeviceID, dwAPIVersion))
-		result = LINEERR_INCOMPATIBLEAPIVERSION;
+	LONG result = device_at(hLineApp, dwDeviceID, dwAPIVersion);
 	if (!result && (!dwPrivileges || dwPrivileges & ~0x7u))
 		result = LINEERR_INVALCALLPRIVILEGE;
 	if (!result) {

@@ -14,6 +14,12 @@ namespace Valmebex.ModemComms.Tests
 			public IntPtr CommHandle { get { return GetHandle(); } }
 		}
 
+		/// <summary>The lines of the activity log beside the tests</summary>
+		static string[] ActivityLog()
+		{
+			return File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Activity.log"));
+		}
+
 		Port dialling;
 		ModemPort answering;
 		Line[] lines;
@@ -57,7 +63,7 @@ namespace Valmebex.ModemComms.Tests
 		public void ARefusedCallIsALineErrorInTheActivityLog()
 		{
 			Assert.Equal(ModemPort.DisconnectError.LINEERR, dialling.DialNumber(lines[0], ""));
-			string[] log = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Activity.log"));
+			string[] log = ActivityLog();
 			Assert.Contains("Dialing Error :LINEERR_INVALADDRESS", log[log.Length - 1]);
 		}
 
@@ -65,7 +71,7 @@ namespace Valmebex.ModemComms.Tests
 		public void AFailureInAPortIsLogged()
 		{
 			Assert.Equal(ModemPort.DisconnectError.UNKNOWN, dialling.DialNumber(null, "5550102"));
-			string[] log = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Activity.log"));
+			string[] log = ActivityLog();
 			Assert.Contains(log, line => line.Contains("Tapi.CheckLine") && line.Contains("NullReferenceException"));
 		}
 
