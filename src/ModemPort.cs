@@ -299,7 +299,7 @@ namespace Valmebex.ModemComms
         {
             if ((int)e.IDRequest == intdevicehandle)
             {
-                intDevice = (int)e.status;
+                if (e.LineError != Tapi.LineErrReturn.LINEERR_OK) intDevice = int.MinValue;
                 switch (e.LineError)
                 {
                     case Tapi.LineErrReturn.LINEERR_CALLUNAVAIL:
@@ -534,6 +534,7 @@ namespace Valmebex.ModemComms
                             default: m_enDisconnectErr = DisconnectError.LINEERR; break;
                         }
                     }
+                    else intDevice = (int)a_objCurrentLine.DeviceID;
                     int intcount = 0;
                     TimeSpan tspan;
                     tspan = new TimeSpan(0, 0, 1);

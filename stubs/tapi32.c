@@ -21,6 +21,7 @@ typedef void (*LINECALLBACK)(DWORD hDevice, DWORD dwMessage, DWORD_PTR dwInstanc
 	DWORD_PTR dwParam1, DWORD_PTR dwParam2, DWORD_PTR dwParam3);
 
 #define LINEERR_BADDEVICEID            0x80000002
+#define LINEERR_CALLUNAVAIL            0x80000005
 #define LINEERR_INCOMPATIBLEAPIVERSION 0x8000000C
 #define LINEERR_INVALADDRESS           0x80000010
 #define LINEERR_INVALADDRESSID         0x80000011
@@ -345,9 +346,10 @@ static void post_state(struct call *c, DWORD state, DWORD mode)
 		c->ended = 1;
 }
 
-static LONG reply(void)
+/* Hands back a request ID; its LINE_REPLY carries the request's result */
+static LONG reply(LONG result)
 {
-	post(LINE_REPLY, 0, ++requests, 0, 0);
+	post(LINE_REPLY, 0, ++requests, result, 0);
 	return requests;
 }
 
@@ -579,18 +581,21 @@ LONG lineClose(HANDLE hLine)
 }
 
 /* The exchange: the number of a line held open as owner is offered there; one of a line that
- * is not open rings unanswered; one of a line in a call is busy; any other is a bad address */
+ * is not open rings unanswered; one of a line in a call is busy; any other is a bad address.
+ * A line in a call makes no second one: the request's reply carries LINEERR_CALLUNAVAIL */
 LONG lineMakeCallW(HANDLE hLine, HANDLE *lphCall, const char *lpszDestAddress, DWORD dwCountryCode, void *lpCallParams)
 {
 	pthread_mutex_lock(&mutex);
 	int index = line_index(hLine), to = -1;
 	struct call *c = NULL, *far = NULL;
 	LONG result = index < 0 ? LINEERR_INVALLINEHANDLE : !lpszDestAddress || !*lpszDestAddress ? LINEERR_INVALADDRESS : 0;
-	if (!result && !(c = new_call(index, LINECALLORIGIN_OUTBOUND, lines[index].number, lpszDestAddress)))
+	if (!result && busy(index))
+		result = reply(LINEERR_CALLUNAVAIL);
+	else if (!result && !(c = new_call(index, LINECALLORIGIN_OUTBOUND, lines[index].number, lpszDestAddress)))
 		result = LINEERR_RESOURCEUNAVAIL;
-	if (!result) {
+	if (c) {
 		*lphCall = (HANDLE)(DWORD_PTR)HCALL(c);
-		result = reply();
+		result = reply(0);
 		post_state(c, LINECALLSTATE_DIALTONE, 0);
 		post_state(c, LINECALLSTATE_DIALING, 0);
 		post_state(c, LINECALLSTATE_PROCEEDING, 0);
@@ -625,7 +630,7 @@ LONG lineAnswer(HANDLE hCall, const void *lpsUserUserInfo, DWORD dwSize)
 	struct call *c = find_call((DWORD_PTR)hCall), *far;
 	LONG result = !c ? LINEERR_INVALCALLHANDLE : c->state != LINECALLSTATE_OFFERING || c->ended ? LINEERR_INVALCALLSTATE : 0;
 	if (!result) {
-		result = reply();
+		result = reply(0);
 		post_state(c, LINECALLSTATE_ACCEPTED, 0);
 		post_state(c, LINECALLSTATE_CONNECTED, 0);
 		if ((far = find_call(c->peer)) && !far->ended)
@@ -640,7 +645,7 @@ LONG lineDrop(HANDLE hCall, const char *lpsUserUserInfo, DWORD dwSize)
 {
 	pthread_mutex_lock(&mutex);
 	struct call *c = find_call((DWORD_PTR)hCall), *far;
-	LONG result = c ? reply() : LINEERR_INVALCALLHANDLE;
+	LONG result = c ? reply(0) : LINEERR_INVALCALLHANDLE;
 	if (c) {
 		post_state(c, LINECALLSTATE_IDLE, 0);
 		if ((far = find_call(c->peer)) && !far->ended)

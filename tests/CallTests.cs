@@ -24,7 +24,7 @@ namespace Valmebex.ModemComms.Tests
 		ModemPort answering;
 		Line[] lines;
 
-		/// <summary>Three lines; the answering port auto-answers on line 1</summary>
+		/// <summary>Three lines; the answering port auto-answers on line 0, the dialling port dials from line 1</summary>
 		public CallTests()
 		{
 			Exchange.Use(Exchange.Modem, Exchange.Fax, Exchange.Spare);
@@ -32,7 +32,7 @@ namespace Valmebex.ModemComms.Tests
 			answering = new ModemPort();
 			dialling = new Port();
 			ModemPortSettings settings = new ModemPortSettings();
-			settings.CurrentLine = lines[1];
+			settings.CurrentLine = lines[0];
 			Assert.True(answering.AutoAnswer(settings));
 		}
 
@@ -43,7 +43,7 @@ namespace Valmebex.ModemComms.Tests
 			this.dialling.Dialling += delegate { dialling++; };
 			this.dialling.ModemConnected += delegate { connected++; };
 
-			Assert.Equal(ModemPort.DisconnectError.NONE, this.dialling.DialNumber(lines[0], "5550102"));
+			Assert.Equal(ModemPort.DisconnectError.NONE, this.dialling.DialNumber(lines[1], "5550101"));
 			Assert.True(this.dialling.Connected);
 			Assert.Equal(3, dialling);
 			Assert.Equal(1, connected);
@@ -52,17 +52,17 @@ namespace Valmebex.ModemComms.Tests
 		[Theory]
 		[InlineData("5550103", ModemPort.DisconnectError.NOANSWER)]
 		[InlineData("5550199", ModemPort.DisconnectError.UNKNOWN)]
-		[InlineData("5550101", ModemPort.DisconnectError.UNKNOWN)]
+		[InlineData("5550102", ModemPort.DisconnectError.UNKNOWN)]
 		public void AnUnansweredCallGivesTheReasonOfItsDisconnection(string number, ModemPort.DisconnectError reason)
 		{
-			Assert.Equal(reason, dialling.DialNumber(lines[0], number));
+			Assert.Equal(reason, dialling.DialNumber(lines[1], number));
 			Assert.False(dialling.Connected);
 		}
 
 		[Fact]
 		public void ARefusedCallIsALineErrorInTheActivityLog()
 		{
-			Assert.Equal(ModemPort.DisconnectError.LINEERR, dialling.DialNumber(lines[0], ""));
+			Assert.Equal(ModemPort.DisconnectError.LINEERR, dialling.DialNumber(lines[1], ""));
 			string[] log = ActivityLog();
 			Assert.Contains("Dialing Error :LINEERR_INVALADDRESS", log[log.Length - 1]);
 		}
@@ -70,7 +70,7 @@ namespace Valmebex.ModemComms.Tests
 		[Fact]
 		public void AFailureInAPortIsLogged()
 		{
-			Assert.Equal(ModemPort.DisconnectError.UNKNOWN, dialling.DialNumber(null, "5550102"));
+			Assert.Equal(ModemPort.DisconnectError.UNKNOWN, dialling.DialNumber(null, "5550101"));
 			string[] log = ActivityLog();
 			Assert.Contains(log, line => line.Contains("Tapi.CheckLine") && line.Contains("NullReferenceException"));
 		}
@@ -78,7 +78,7 @@ namespace Valmebex.ModemComms.Tests
 		[Fact]
 		public void AConnectedPortGetsTheModemsCommHandle()
 		{
-			dialling.DialNumber(lines[0], "5550102");
+			dialling.DialNumber(lines[1], "5550101");
 
 			Assert.True(dialling.Connect(null, new ModemPortSettings()));
 			Assert.True(Win32API.CloseHandle(dialling.CommHandle));
@@ -91,7 +91,7 @@ namespace Valmebex.ModemComms.Tests
 			bool idle = false, disconnected = false;
 			dialling.ModemIdle += delegate { idle = true; };
 			answering.ModemDisconnected += delegate { disconnected = true; };
-			dialling.DialNumber(lines[0], "5550102");
+			dialling.DialNumber(lines[1], "5550101");
 
 			dialling.HangUp();
 			Assert.False(dialling.Connected);
@@ -104,7 +104,7 @@ namespace Valmebex.ModemComms.Tests
 		[Fact]
 		public void AnIncomingCallIsAnsweredAutomatically()
 		{
-			dialling.DialNumber(lines[0], "5550102");
+			dialling.DialNumber(lines[1], "5550101");
 
 			Assert.True(answering.WaitForConnection());
 			Assert.True(answering.CallAnswered);
@@ -115,15 +115,16 @@ namespace Valmebex.ModemComms.Tests
 		[Fact]
 		public void ALiveCallGivesItsInformation()
 		{
-			dialling.DialNumber(lines[0], "5550102");
+			dialling.DialNumber(lines[1], "5550101");
 			Call call = dialling.CallObject;
 			call.hCall = dialling.CallHandle;
 
 			Assert.Equal(Tapi.LineErrReturn.LINEERR_OK, call.GetCallInfo());
-			Assert.Equal(0u, call.LineDeviceID);
-			Assert.Equal("5550102", call.CalledID);
+			Assert.Equal(1u, call.LineDeviceID);
+			Assert.Equal(Tapi.LineCallOrigin.LINECALLORIGIN_OUTBOUND, call.Origin);
+			Assert.Equal("5550101", call.CalledID);
 			Assert.True((call.CallStates & Tapi.LineCallState.LINECALLSTATE_CONNECTED) != 0);
-			Assert.Contains("Caller ID: 5550101", call.GetCallInfoString());
+			Assert.Contains("Caller ID: 5550102", call.GetCallInfoString());
 		}
 
 		[Fact]
@@ -141,17 +142,16 @@ namespace Valmebex.ModemComms.Tests
 		}
 
 		[Fact]
-		public void OnlyTheReplyToItsOwnRequestReachesAPort()
+		public void ALineInACallMakesNoSecondCall()
 		{
-			uint request = 0;
-			ModemPort.Tapi.LineReplyEvent += (sender, e) => { if (request == 0) request = e.IDRequest; };
-			dialling.DialNumber(lines[0], "5550102");
-			dialling.DisconnectErr = answering.DisconnectErr = ModemPort.DisconnectError.NONE;
+			bool idle = false;
+			dialling.ModemIdle += delegate { idle = true; };
+			dialling.DialNumber(lines[1], "5550101");
 
-			ModemPort.Tapi.CallBack(0, (uint)Tapi.LineMessage.LINE_REPLY, IntPtr.Zero, (IntPtr)request,
-				(IntPtr)(long)(uint)Tapi.LineErrReturn.LINEERR_CALLUNAVAIL, IntPtr.Zero);
-			Assert.Equal(ModemPort.DisconnectError.NOMODEM, dialling.DisconnectErr);
-			Assert.Equal(ModemPort.DisconnectError.NONE, answering.DisconnectErr);
+			Assert.Equal(ModemPort.DisconnectError.NOMODEM, new ModemPort().DialNumber(lines[1], "5550101"));
+			Assert.Equal(ModemPort.DisconnectError.NONE, dialling.DisconnectErr);
+			dialling.HangUp();
+			Assert.True(Exchange.WaitFor(() => idle));
 		}
 	}
 }
