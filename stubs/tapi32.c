@@ -323,6 +323,8 @@ static int busy(int line)
 }
 
 static void *deliver(void *unused);
+HANDLE CreateFileW(const char *lpFileName, DWORD dwDesiredAccess, DWORD dwShareMode, void *lpSecurityAttributes,
+	DWORD dwCreationDisposition, DWORD dwFlagsAndAttributes, HANDLE hTemplateFile);
 
 static void post(DWORD message, DWORD device, DWORD_PTR param1, DWORD_PTR param2, DWORD_PTR param3)
 {
@@ -704,17 +706,16 @@ LONG lineGetID(HANDLE hLine, DWORD dwAddressID, HANDLE hCall, DWORD dwSelect, VA
 	if (!result) {
 		const char *name = lines[c->line].name;
 		DWORD size = 4 + strlen(name) + 1;
-		int fd;
 		lpDeviceID->dwNeededSize = sizeof *lpDeviceID + size;
 		lpDeviceID->dwUsedSize = sizeof *lpDeviceID;
 		lpDeviceID->dwStringFormat = STRINGFORMAT_BINARY;
 		lpDeviceID->dwStringSize = lpDeviceID->dwStringOffset = 0;
 		if (lpDeviceID->dwNeededSize <= lpDeviceID->dwTotalSize) {
-			if ((fd = open("/dev/null", O_RDWR)) < 0 || fd >= (int)sizeof opened) {
+			/* GENERIC_READ | GENERIC_WRITE, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL */
+			DWORD handle = (DWORD)(intptr_t)CreateFileW("/dev/null", 0xC0000000u, 0, NULL, 3, 0x80, NULL);
+			if (handle == (DWORD)-1) {
 				result = LINEERR_RESOURCEUNAVAIL;
 			} else {
-				DWORD handle = fd;
-				opened[fd] = 1;
 				memcpy(lpDeviceID + 1, &handle, 4);
 				memcpy((char *)(lpDeviceID + 1) + 4, name, size - 4);
 				lpDeviceID->dwStringSize = size;
