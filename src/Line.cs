@@ -470,7 +470,7 @@ namespace Valmebex.ModemComms
             if (m_hLine != IntPtr.Zero)
             {
                 tapiReturn = TapiAPI.lineClose(hLine);
-                tapiReturn = TapiAPI.lineShutdown(hTapi);
+                m_hLine = IntPtr.Zero;
             }
             return tapiReturn;
         }

@@ -360,7 +360,8 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
 		/// </summary>
 		private void btnSetup_Click(object sender, System.EventArgs e)
 		{
-			m_objModemPortSettings.CurrentLine.Configure( this.Handle );
+			if (m_objModemPortSettings.CurrentLine != null)
+				m_objModemPortSettings.CurrentLine.Configure( this.Handle );
 		}
 		/// <summary>
 		/// popup dialing location setting on button properties clicked
@@ -368,7 +369,7 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
 		private void btnProperties_Click(object sender, System.EventArgs e)
 		{
 			Line CurrentLine = comboModems.SelectedItem as Line;
-			if (CurrentLine.GetLineInfoString() != null)
+			if (CurrentLine != null && CurrentLine.GetLineInfoString() != null)
 			{
 				if( (uint)CurrentLine.ConfigureLocation(this.Handle) == (uint)0 )
 				{
@@ -432,7 +433,6 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
 				else
 				{
 					comboModems.SelectedIndex = 0;
-					radioModem.Enabled = false;
 					lblModem.Enabled = false;
 					lblLocation.Enabled = false;
 					comboModems.Enabled = false;
@@ -471,6 +471,7 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
                                             Valmebex.Win32.CreationDisposition.OpenExisting,
                                             Valmebex.Win32.FileAttributes.Normal,
                                             (IntPtr)0) : (IntPtr)1;
+                if (hCom == (IntPtr)(-1)) continue;
                 Valmebex.Win32.Win32API.CloseHandle(hCom);
 
 				// store in an ArrayList rather than directly in control so we can sort it afterwards

@@ -101,7 +101,7 @@ namespace Valmebex.ModemComms
         private class DialedCall
         {
             public int RequestID;
-            public string DialedNumber;
+            public string DialedNumber = "";
             public DialedCall() { }
             public void AddCall(int requestID, string sNumber)
             {
@@ -261,6 +261,7 @@ namespace Valmebex.ModemComms
         {
             Tapi.LineCallState lcs;
             lcs = e.CallState;
+            if (intDevice != (int)e.call.LineDeviceID) return;
             switch (lcs)
             {
                 case Tapi.LineCallState.LINECALLSTATE_DISCONNECTED:

@@ -78,7 +78,7 @@ namespace Valmebex.ModemComms
 			string DeviceClass
 			);
 
-		[DllImport("Tapi32.dll",EntryPoint="lineInitializeW",CharSet = CharSet.Auto,SetLastError = true)]
+		[DllImport("Tapi32.dll",EntryPoint="lineInitialize",CharSet = CharSet.Ansi,SetLastError = true)]
 		internal static extern Tapi.LineErrReturn lineInitialize(out IntPtr hLineApp, 
 			IntPtr hAppHandle, 
 			Tapi.LineCallBack lCalllBack, 

@@ -49,6 +49,18 @@ namespace Valmebex.ModemComms.Tests
 			Assert.Equal(1, connected);
 		}
 
+		[Fact]
+		public void ACallOnAnotherLineLeavesThePortsCallAlone()
+		{
+			dialling.DialNumber(lines[1], "5550101");
+			Assert.Equal(Tapi.LineErrReturn.LINEERR_OK, ModemPort.Tapi.CheckLine(lines[2]));
+			Assert.Equal(Tapi.LineErrReturn.LINEERR_OK, lines[2].LineClose());
+
+			Assert.Equal(ModemPort.DisconnectError.UNKNOWN, new ModemPort().DialNumber(lines[2], "5550199"));
+			Assert.True(dialling.Connected);
+			Assert.Equal(ModemPort.DisconnectError.NONE, dialling.DisconnectErr);
+		}
+
 		[Theory]
 		[InlineData("5550103", ModemPort.DisconnectError.NOANSWER)]
 		[InlineData("5550199", ModemPort.DisconnectError.UNKNOWN)]
@@ -110,6 +122,9 @@ namespace Valmebex.ModemComms.Tests
 			Assert.True(answering.CallAnswered);
 			Assert.True(answering.Connected);
 			Assert.True(answering.CheckForAutoAnswerCallBack());
+			answering.HangUp();
+			Assert.False(answering.Connected);
+			Assert.True(Exchange.WaitFor(() => !dialling.Connected));
 		}
 
 		[Fact]

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Valmebex.ModemComms;
@@ -13,8 +14,12 @@ namespace Valmebex.ModemComms.Tests
 			return (T)control.Controls.Find(name, true)[0];
 		}
 
+		/// <summary>Shows the control in a folder where the files COM3: and COM7: stand for the serial ports</summary>
 		static ModemSetupControl Show(enCommsSettings comms, string deviceName, byte port)
 		{
+			Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ModemComms.Tests.ports")).FullName);
+			File.WriteAllText("COM3:", "");
+			File.WriteAllText("COM7:", "");
 			ModemPortSettings modem = new ModemPortSettings();
 			modem.DeviceName = deviceName;
 			SerialPortSettings serial = new SerialPortSettings();
@@ -36,12 +41,12 @@ namespace Valmebex.ModemComms.Tests
 
 			Assert.Equal(new object[] { ModemPort.Lines[0], ModemPort.Lines[1] }, modems.Items.Cast<object>());
 			Assert.Equal("Office", locations.SelectedItem.ToString());
-			Assert.Equal(99, ports.Items.Count);
+			Assert.Equal(2, ports.Items.Count);
 			Assert.Equal("COM3:", ports.Text);
 			Find<Button>(control, "btnSetup").PerformClick();
 			Find<Button>(control, "btnProperties").PerformClick();
 			Assert.Equal(2, locations.Items.Count);
-			ports.SelectedIndex = 6;
+			ports.SelectedIndex = 1;
 			Assert.Equal(7, control.GetNewSerialSettings().Port);
 			Assert.True(control.GetModemSettings());
 			Assert.True(control.AlarmReceive);
@@ -53,8 +58,9 @@ namespace Valmebex.ModemComms.Tests
 		public void EachRadioButtonEnablesItsControls()
 		{
 			Exchange.Use(Exchange.Modem, "location|1|Home|44|20");
-			ModemSetupControl control = Show(enCommsSettings.esNormal, "Standard 56000 bps Modem", 1);
+			ModemSetupControl control = Show(enCommsSettings.esNormal, "", 3);
 
+			Assert.True(Find<RadioButton>(control, "radioModem").Enabled);
 			Assert.True(Find<ComboBox>(control, "comboPort").Enabled);
 			Assert.False(Find<ComboBox>(control, "comboModems").Enabled);
 			Find<RadioButton>(control, "radioModem").Checked = true;
@@ -74,6 +80,18 @@ namespace Valmebex.ModemComms.Tests
 
 			Assert.Same(ModemPort.Lines[1], Find<ComboBox>(control, "comboModems").SelectedItem);
 			Assert.Equal("Data Fax Modem", control.GetNewModemSettings().DeviceName);
+			control.FindForm().Close();
+		}
+
+		[Fact]
+		public void AModemNoLongerInstalledIsNotSetUp()
+		{
+			Exchange.Use(Exchange.Modem);
+			ModemSetupControl control = Show(enCommsSettings.esModem, "Removed Modem", 3);
+
+			Assert.Null(Find<ComboBox>(control, "comboModems").SelectedItem);
+			Find<Button>(control, "btnSetup").PerformClick();
+			Find<Button>(control, "btnProperties").PerformClick();
 			control.FindForm().Close();
 		}
 
