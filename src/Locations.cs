@@ -39,30 +39,30 @@ namespace Valmebex.ModemComms
         public Tapi.LineErrReturn GetData()
         {
             Tapi.LineErrReturn lineErr = Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL;
-            Tapi.HelperStruct hStruct = new Tapi.HelperStruct();
-            int helperStructSize = Marshal.SizeOf(hStruct);
-            int lastDTS = helperStructSize;
-            int lastTS = helperStructSize;
+            Tapi.linetranslatecaps translateCaps = new Tapi.linetranslatecaps();
+            int translateCapsSize = Marshal.SizeOf(translateCaps);
+            int lastDTS = translateCapsSize;
+            int lastTS = translateCapsSize;
             bool keepGoing = true;
             byte[] boundsArray = null;
             while (keepGoing)
             {
                 if (lastTS - lastDTS > 0) // last try worked but we still didn't get everything!
                 {
-                    hStruct.TotalSize = (uint) lastTS;
+                    translateCaps.TotalSize = (uint) lastTS;
                 }
                 else
                 {
-                    hStruct.TotalSize = (uint) helperStructSize;
+                    translateCaps.TotalSize = (uint) translateCapsSize;
                 }
                 // Allocate a new global buffer
                 IntPtr allBuff = Marshal.AllocHGlobal(lastTS);
-                Marshal.StructureToPtr(hStruct, allBuff, true);
+                Marshal.StructureToPtr(translateCaps, allBuff, true);
                 lineErr = TapiAPI.lineGetTranslateCaps(this.tapi.hTapi, 0x00020002, allBuff);
 
-                Marshal.PtrToStructure(allBuff, hStruct);
-                lastDTS = (int) hStruct.TotalSize;
-                lastTS = (int) hStruct.NeededSize;
+                Marshal.PtrToStructure(allBuff, translateCaps);
+                lastDTS = (int) translateCaps.TotalSize;
+                lastTS = (int) translateCaps.NeededSize;
                 // Still not getting everything?
                 keepGoing = (lineErr == 0 && lastTS > lastDTS ||
                     lineErr == Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
@@ -75,26 +75,26 @@ namespace Valmebex.ModemComms
                 }
                 Marshal.FreeHGlobal(allBuff);
             }
-            if ((int) hStruct.NumLocations > 0)
+            if ((int) translateCaps.NumLocations > 0)
             {
-                this.locations = new LocationCollection((int) hStruct.NumLocations);
-                this.PopulateLocations(boundsArray, hStruct, (int) hStruct.NumLocations);
+                this.locations = new LocationCollection((int) translateCaps.NumLocations);
+                this.PopulateLocations(boundsArray, translateCaps, (int) translateCaps.NumLocations);
             }
-            this.currentLocation = (int) hStruct.CurrentLocationID;
+            this.currentLocation = (int) translateCaps.CurrentLocationID;
 
-            if ((int) hStruct.NumCards > 0)
+            if ((int) translateCaps.NumCards > 0)
             {
-                this.callingCards = new CallingCardCollection((int) hStruct.NumCards);
-                this.PopulateCallingCards(boundsArray, hStruct, (int) hStruct.NumCards);
+                this.callingCards = new CallingCardCollection((int) translateCaps.NumCards);
+                this.PopulateCallingCards(boundsArray, translateCaps, (int) translateCaps.NumCards);
             }
-            this.currentPreferredCardID = (int) hStruct.CurrentPreferredCardID;
+            this.currentPreferredCardID = (int) translateCaps.CurrentPreferredCardID;
             return lineErr;
         }
 
-        private void PopulateLocations(byte[] arr, Tapi.HelperStruct hStruct, int numberLocations)
+        private void PopulateLocations(byte[] arr, Tapi.linetranslatecaps translateCaps, int numberLocations)
         {
             Location l;
-            int offset = (int) hStruct.LocationListOffset;
+            int offset = (int) translateCaps.LocationListOffset;
             UnicodeEncoding uni = new UnicodeEncoding();
             Decoder unidecoder = uni.GetDecoder();
 
@@ -151,10 +151,10 @@ namespace Valmebex.ModemComms
             }
         }
 
-        private void PopulateCallingCards(byte[] arr, Tapi.HelperStruct hStruct, int numberCallingCards)
+        private void PopulateCallingCards(byte[] arr, Tapi.linetranslatecaps translateCaps, int numberCallingCards)
         {
             CallingCard c;
-            int offset = (int) hStruct.CardListOffset;
+            int offset = (int) translateCaps.CardListOffset;
             UnicodeEncoding uni = new UnicodeEncoding();
             Decoder unidecoder = uni.GetDecoder();
             for (int i = 0; i < numberCallingCards; i++)

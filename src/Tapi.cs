@@ -244,7 +244,7 @@ namespace Valmebex.ModemComms
 
 		/// <summary>LINETRANSLATECAPS</summary>
 		[StructLayout(LayoutKind.Sequential)]
-		public class HelperStruct
+		public class linetranslatecaps
 		{
 			public uint TotalSize;
 			public uint NeededSize;
