@@ -76,7 +76,7 @@ namespace Valmebex.ModemComms
 				neededsize = (int)AddrCaps.dwNeededSize;
 				// loop if the API returned ok (but possibly we didn't get enough buffer space), 
 				// or if the API said we didnt have enough buffer space
-				looping = ( (uint)lResult == (uint)0	&& neededsize > oldneededsize ) || (lResult == Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
+				looping = ( lResult == Tapi.LineErrReturn.LINEERR_OK	&& neededsize > oldneededsize ) || (lResult == Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
 				if (!looping)
 				{
 					arrBuffer = new byte[oldneededsize];
@@ -85,7 +85,7 @@ namespace Valmebex.ModemComms
 				Marshal.FreeHGlobal( ipBuffer );
 			}
 
-			if( (uint)lResult == (uint)0 )
+			if( lResult == Tapi.LineErrReturn.LINEERR_OK )
 			{
 				if( false == FillAddressCaps( AddrCaps, arrBuffer ) )
 				{

@@ -135,7 +135,7 @@ namespace Valmebex.ModemComms
 				neededsize = (int)CallInfo.dwNeededSize;
 				// loop if the API returned ok (but possibly we didn't get enough buffer space), 
 				// or if the API said we didnt have enough buffer space
-				looping = ( (uint)lResult == (uint)0	&& neededsize > oldneededsize ) || (lResult == Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
+				looping = ( lResult == Tapi.LineErrReturn.LINEERR_OK	&& neededsize > oldneededsize ) || (lResult == Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
 				if (!looping)
 				{
 					arrBuffer = new byte[oldneededsize];
@@ -144,7 +144,7 @@ namespace Valmebex.ModemComms
 				Marshal.FreeHGlobal( ipBuffer );
 			}
 
-			if( (uint)lResult == (uint)0 )
+			if( lResult == Tapi.LineErrReturn.LINEERR_OK )
 			{
 				// move the CallInfo across to the local fields
 				FillCallInfo( CallInfo, arrBuffer );

@@ -356,7 +356,7 @@ namespace Valmebex.ModemComms
 				{
 					rlength = 1;
 				}
-				m_linedevcaps.dwTotalSize = (uint)(rlength+(uint)(basesize-1));
+				m_linedevcaps.dwTotalSize = (uint)(rlength+basesize-1);
 				lpBuffer = Marshal.AllocHGlobal(totalsize);
 				Marshal.StructureToPtr(m_linedevcaps,lpBuffer,true);
 				psl=TapiAPI.lineGetDevCaps(hTapi,DeviceID,TapiNegotiatedVer,0,lpBuffer);
@@ -370,7 +370,7 @@ namespace Valmebex.ModemComms
 				{
 					totalsize += basesize;
 				}
-				buffersExhausted = ((uint)psl == 0 && totalsize > usedsize) || (psl== Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
+				buffersExhausted = (psl == Tapi.LineErrReturn.LINEERR_OK && totalsize > usedsize) || (psl== Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
 				if(buffersExhausted == false)
 				{
 					buffer = new byte[usedsize];
@@ -378,7 +378,7 @@ namespace Valmebex.ModemComms
 				}
 				Marshal.FreeHGlobal(lpBuffer);
 			}
-			if(((uint)psl == 0) && !FillDeviceCaps(m_linedevcaps,buffer))
+			if((psl == Tapi.LineErrReturn.LINEERR_OK) && !FillDeviceCaps(m_linedevcaps,buffer))
 			{
 				LineValid = false;
 			}
@@ -423,7 +423,7 @@ namespace Valmebex.ModemComms
 			{
 				lAddress = new Address(this,(uint)i,this.ExtVersion);
 				psl = lAddress.GetAddrCaps();
-				if((uint)psl == 0)
+				if(psl == Tapi.LineErrReturn.LINEERR_OK)
 				{
 					lAddress.AddressValid = true;
 				}

@@ -64,7 +64,7 @@ namespace Valmebex.ModemComms
                 lastDTS = (int) translateCaps.TotalSize;
                 lastTS = (int) translateCaps.NeededSize;
                 // Still not getting everything?
-                keepGoing = (lineErr == 0 && lastTS > lastDTS ||
+                keepGoing = (lineErr == Tapi.LineErrReturn.LINEERR_OK && lastTS > lastDTS ||
                     lineErr == Tapi.LineErrReturn.LINEERR_STRUCTURETOOSMALL);
 
                 if (!keepGoing) // Yes, we have all the data

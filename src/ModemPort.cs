@@ -323,7 +323,7 @@ namespace Valmebex.ModemComms
 
                 m_hPort = IntPtr.Zero;
                 vs = new Tapi.varstring();
-                vs.dwTotalSize = (uint)24;
+                vs.dwTotalSize = 24;
 
                 // Find the Hmodm associated with the call
                 do

@@ -247,7 +247,7 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
 			Line CurrentLine = comboModems.SelectedItem as Line;
 			if (CurrentLine != null && CurrentLine.GetLineInfoString() != null)
 			{
-				if( (uint)CurrentLine.ConfigureLocation(this.Handle) == (uint)0 )
+				if( CurrentLine.ConfigureLocation(this.Handle) == Tapi.LineErrReturn.LINEERR_OK )
 				{
 					FillLocations();
 				}
@@ -346,7 +346,7 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
                                             (Valmebex.Win32.ShareMode)0,
                                             Valmebex.Win32.CreationDisposition.OpenExisting,
                                             Valmebex.Win32.FileAttributes.Normal,
-                                            (IntPtr)0) : (IntPtr)1;
+                                            IntPtr.Zero) : (IntPtr)1;
                 if (hCom == (IntPtr)(-1)) continue;
                 Valmebex.Win32.Win32API.CloseHandle(hCom);
 
