@@ -112,9 +112,7 @@ namespace Valmebex.ModemComms
 		{
 			try
 			{
-				Decoder d = null;
-				Tapi.StringFormat	sf = m_CLine.StringFormat;
-				d = Tapi.GetDecoder( sf );
+				Decoder d = Tapi.GetDecoder( m_CLine.StringFormat );
 				m_Address		= APIUtils.StringFromByteArray( buffer, (int)addrcaps.dwAddressOffset,			(int)addrcaps.dwAddressSize,		d );
 				m_CallInfoStates= addrcaps.dwCallInfoStates;
 				m_CallStates	= addrcaps.dwCallStates;

@@ -211,9 +211,7 @@ namespace Valmebex.ModemComms
 
 				Line l = GetLine();
 
-				Decoder d = null;
-				Tapi.StringFormat	sf = l.StringFormat;
-				d = Tapi.GetDecoder( sf );
+				Decoder d = Tapi.GetDecoder( l.StringFormat );
 
 				LineDeviceID				= callinfo.dwLineDeviceID;
 				AddressID					= callinfo.dwAddressID;

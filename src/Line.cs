@@ -403,16 +403,12 @@ namespace Valmebex.ModemComms
 		/// <returns></returns>
 		public Tapi.LineErrReturn Configure(IntPtr owner)
 		{
-			Tapi.LineErrReturn psl;
-			psl = TapiAPI.lineConfigDialog(DeviceID,owner,string.Empty);
-			return psl;
+			return TapiAPI.lineConfigDialog(DeviceID,owner,string.Empty);
 		}
 
 		public Tapi.LineErrReturn ConfigureLocation(IntPtr owner)
 		{
-			Tapi.LineErrReturn psl;
-			psl = TapiAPI.lineTranslateDialog(this.hTapi,DeviceID,TapiNegotiatedVer,owner,string.Empty);
-			return psl;
+			return TapiAPI.lineTranslateDialog(this.hTapi,DeviceID,TapiNegotiatedVer,owner,string.Empty);
 		}
 
 		public Tapi.LineErrReturn FillAddressCaps()
@@ -501,9 +497,8 @@ namespace Valmebex.ModemComms
 		{
 			try
 			{
-				Decoder utf = null;
 				m_StringFormat=(Tapi.StringFormat)devcaps.dwStringFormat;
-				utf = Tapi.GetDecoder(m_StringFormat);
+				Decoder utf = Tapi.GetDecoder(m_StringFormat);
 
 				m_ProviderInfo = APIUtils.StringFromByteArray(buffer,(int)devcaps.dwProviderInfoOffset,(int)devcaps.dwProviderInfoSize,utf);
 				m_SwitchInfo = APIUtils.StringFromByteArray(buffer,(int)devcaps.dwSwitchInfoOffset,(int)devcaps.dwSwitchInfoSize,utf);

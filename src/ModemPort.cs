@@ -259,15 +259,11 @@ namespace Valmebex.ModemComms
         }
         private void m_objTapi_CallStateEvent(object sender, CallStateEventArgs e)
         {
-            Tapi.LineCallState lcs;
-            lcs = e.CallState;
             if (intDevice != (int)e.call.LineDeviceID) return;
-            switch (lcs)
+            switch (e.CallState)
             {
                 case Tapi.LineCallState.LINECALLSTATE_DISCONNECTED:
-                    Tapi.LineDisconnectedMode ldm;
-                    ldm = e.CallStateInfo;
-                    switch (ldm)
+                    switch (e.CallStateInfo)
                     {
                         case Tapi.LineDisconnectedMode.LINEDISCONNECTMODE_NORMAL: m_enDisconnectErr = DisconnectError.NORMAL; break;
                         case Tapi.LineDisconnectedMode.LINEDISCONNECTMODE_NOANSWER: m_enDisconnectErr = DisconnectError.NOANSWER; break;
@@ -319,10 +315,9 @@ namespace Valmebex.ModemComms
             {
                 int rc = 0;
                 Tapi.LineErrReturn lne;
-                Tapi.varstring vs;
 
                 m_hPort = IntPtr.Zero;
-                vs = new Tapi.varstring();
+                Tapi.varstring vs = new Tapi.varstring();
                 vs.dwTotalSize = 24;
 
                 // Find the Hmodm associated with the call
@@ -382,12 +377,7 @@ namespace Valmebex.ModemComms
         {
             try
             {
-                bool blnDoCallBack = false;
-                if (m_blnDialCallBack && m_blnCallAnswered && m_blnModemOnline)
-                {
-                    blnDoCallBack = true;
-                }
-                return blnDoCallBack;
+                return m_blnDialCallBack && m_blnCallAnswered && m_blnModemOnline;
             }
             catch (Exception ex)
             {
@@ -426,11 +416,9 @@ namespace Valmebex.ModemComms
         public bool AutoAnswer(ModemPortSettings a_objModemPortSettings)
         {
             bool blnAutoAnswer;
-            Tapi.LineErrReturn lnerr;
             try
             {
                 blnAutoAnswer = false;
-                lnerr = Tapi.LineErrReturn.LINEERR_OK;
                 if (!m_blnAutoAnswer)
                 {
                     if (m_objTapi.NumberOfdevices == 0)
@@ -446,7 +434,7 @@ namespace Valmebex.ModemComms
                             }
                         }
                     }
-                    if (lnerr == Tapi.LineErrReturn.LINEERR_OK && a_objModemPortSettings.CurrentLine != null)
+                    if (a_objModemPortSettings.CurrentLine != null)
                     {
                         if (blnAutoAnswer = m_objTapi.AutoAnswer(a_objModemPortSettings.CurrentLine))
                         {
@@ -478,8 +466,7 @@ namespace Valmebex.ModemComms
 		{
 			try
 			{
-				DateTime dTime;
-				dTime = DateTime.Now.AddSeconds(10);
+				DateTime dTime = DateTime.Now.AddSeconds(10);
 				while(!m_blnConnected)
 				{
 					if(DateTime.Now < dTime)
@@ -518,8 +505,7 @@ namespace Valmebex.ModemComms
                 if(!m_blnConnected)
                 {
                     m_enDisconnectErr = DisconnectError.NONE;
-                    Tapi.LineErrReturn lne;
-                    lne = m_objTapi.CheckLine(a_objCurrentLine);
+                    Tapi.LineErrReturn lne = m_objTapi.CheckLine(a_objCurrentLine);
                     if (lne != Tapi.LineErrReturn.LINEERR_OK)
                     {
                         a_objCurrentLine.LineClose();
@@ -537,8 +523,7 @@ namespace Valmebex.ModemComms
                     }
                     else intDevice = (int)a_objCurrentLine.DeviceID;
                     int intcount = 0;
-                    TimeSpan tspan;
-                    tspan = new TimeSpan(0, 0, 1);
+                    TimeSpan tspan = new TimeSpan(0, 0, 1);
                     if (m_enDisconnectErr == DisconnectError.NONE)
                     {
                         while ((intcount < 45) && !m_blnConnected && m_enDisconnectErr == DisconnectError.NONE)
@@ -574,9 +559,7 @@ namespace Valmebex.ModemComms
             try
             {
                 Win32API.CloseHandle(a_hPort);
-                Tapi.LineErrReturn lne;
-                lne = m_objTapi.HangUp(a_intCallHandle);
-                a_intCallHandle = System.IntPtr.Zero;
+                Tapi.LineErrReturn lne = m_objTapi.HangUp(a_intCallHandle);
                 m_blnConnected = false;
                 return lne;
             }
@@ -607,10 +590,8 @@ namespace Valmebex.ModemComms
         }
         public static Tapi.LineErrReturn Initialise()
         {
-            Tapi.LineErrReturn lnErr = Tapi.LineErrReturn.LINEERR_OK;
-            lnErr = m_objTapi.Initialise(m_strName, 0x00020000, IntPtr.Zero, 
-                ModemComms.Tapi.LineInitializeExOptions.LINEINITIALIZEEXOPTION_USEHIDDENWINDOW);
-            return lnErr;
+            return m_objTapi.Initialise(m_strName, 0x00020000, IntPtr.Zero, 
+                Tapi.LineInitializeExOptions.LINEINITIALIZEEXOPTION_USEHIDDENWINDOW);
         }
 	}
 }
