@@ -336,9 +336,9 @@ namespace Valmebex.ModemComms
 
 		public Tapi.LineErrReturn GetDeviceCaps()
 		{
-			Tapi.linedevcaps m_linedevcaps = new Tapi.linedevcaps();
+			Tapi.linedevcaps devcaps = new Tapi.linedevcaps();
 			int rlength = 1;
-			int basesize = Marshal.SizeOf(m_linedevcaps);
+			int basesize = Marshal.SizeOf(devcaps);
 			int usedsize = basesize;
 			int totalsize = basesize;
 			bool buffersExhausted = true;
@@ -356,15 +356,15 @@ namespace Valmebex.ModemComms
 				{
 					rlength = 1;
 				}
-				m_linedevcaps.dwTotalSize = (uint)(rlength+basesize-1);
+				devcaps.dwTotalSize = (uint)(rlength+basesize-1);
 				lpBuffer = Marshal.AllocHGlobal(totalsize);
-				Marshal.StructureToPtr(m_linedevcaps,lpBuffer,true);
+				Marshal.StructureToPtr(devcaps,lpBuffer,true);
 				psl=TapiAPI.lineGetDevCaps(hTapi,DeviceID,TapiNegotiatedVer,0,lpBuffer);
-				Marshal.PtrToStructure(lpBuffer,m_linedevcaps);
-				usedsize = (int)m_linedevcaps.dwTotalSize;
-				if(m_linedevcaps.dwNeededSize > 0)
+				Marshal.PtrToStructure(lpBuffer,devcaps);
+				usedsize = (int)devcaps.dwTotalSize;
+				if(devcaps.dwNeededSize > 0)
 				{
-					totalsize = (int)m_linedevcaps.dwNeededSize;
+					totalsize = (int)devcaps.dwNeededSize;
 				}
 				else
 				{
@@ -378,7 +378,7 @@ namespace Valmebex.ModemComms
 				}
 				Marshal.FreeHGlobal(lpBuffer);
 			}
-			if((psl == Tapi.LineErrReturn.LINEERR_OK) && !FillDeviceCaps(m_linedevcaps,buffer))
+			if((psl == Tapi.LineErrReturn.LINEERR_OK) && !FillDeviceCaps(devcaps,buffer))
 			{
 				LineValid = false;
 			}

@@ -95,7 +95,7 @@ namespace Valmebex.ModemComms
         public IntPtr CallHandle = IntPtr.Zero;
         private string m_strDialledNumber = "";
         private DialedCall m_objDialledCall = new DialedCall();
-        private int intdevicehandle = int.MinValue;
+        private int intRequestID = int.MinValue;
         private int intDevice = int.MinValue;
         private string strDeviceName = "";
         private class DialedCall
@@ -238,7 +238,7 @@ namespace Valmebex.ModemComms
                 }
                 m_blnModemReady = false;
                 m_blnDialling = false;
-                intdevicehandle = int.MinValue;
+                intRequestID = int.MinValue;
                 intDevice = int.MinValue;
                 if (ModemDisconnected != null)
                 {
@@ -294,7 +294,7 @@ namespace Valmebex.ModemComms
         }
         private void m_objTapi_LineReplyEvent(object sender, LineReplyEventArgs e)
         {
-            if ((int)e.IDRequest == intdevicehandle)
+            if ((int)e.IDRequest == intRequestID)
             {
                 if (e.LineError != Tapi.LineErrReturn.LINEERR_OK) intDevice = int.MinValue;
                 switch (e.LineError)
@@ -510,10 +510,10 @@ namespace Valmebex.ModemComms
                     {
                         a_objCurrentLine.LineClose();
                     }
-                    intdevicehandle = m_objTapi.DialNumber(a_objCurrentLine, a_strPhoneNumber, out this.CallHandle);
-                    if (intdevicehandle < 0)
+                    intRequestID = m_objTapi.DialNumber(a_objCurrentLine, a_strPhoneNumber, out this.CallHandle);
+                    if (intRequestID < 0)
                     {
-                        lne = (Tapi.LineErrReturn)(uint)intdevicehandle;
+                        lne = (Tapi.LineErrReturn)(uint)intRequestID;
                         ActivityFile.Instance.SaveLog("", a_strPhoneNumber, "Dialing Error :" + lne.ToString(), enActivityMessage.Error);
                         switch (lne)
                         {
@@ -536,7 +536,7 @@ namespace Valmebex.ModemComms
                     if (m_blnConnected)
                     {
                         m_strDialledNumber = a_strPhoneNumber;
-                        m_objDialledCall.AddCall(intdevicehandle, a_strPhoneNumber);
+                        m_objDialledCall.AddCall(intRequestID, a_strPhoneNumber);
                     }
                     else
                     {

@@ -410,22 +410,22 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
 		{
 			Locations ModemLocations = modemport.Locations;
 			Location item;
-			LocationCollection Locations = ModemLocations.LocationList;
+			LocationCollection LocationList = ModemLocations.LocationList;
 			int intCurrentIndex = -1;
 			int intCount = 0;
 
-			if(Locations.Count > 0)
+			if(LocationList.Count > 0)
 			{
-				intLocationsCount = Locations.Count;
-				System.Collections.IEnumerator GetEnumerator = Locations.GetEnumerator();
+				intLocationsCount = LocationList.Count;
+				System.Collections.IEnumerator enumerator = LocationList.GetEnumerator();
 				
-				if(GetEnumerator.MoveNext())
+				if(enumerator.MoveNext())
 				{
 					comboLocation.Items.Clear();
 
 					do
 					{
-						item = (Location)GetEnumerator.Current;
+						item = (Location)enumerator.Current;
 						comboLocation.Items.Add(item);
 
 						if(ModemLocations.CurrentLocation == item.PermanentID)
@@ -434,7 +434,7 @@ public class ModemSetupControl : System.Windows.Forms.UserControl
 						}
 						intCount++;
 					}
-					while(GetEnumerator.MoveNext());
+					while(enumerator.MoveNext());
 					comboLocation.SelectedIndex = intCurrentIndex;
 					SetButtonState();
 				}
